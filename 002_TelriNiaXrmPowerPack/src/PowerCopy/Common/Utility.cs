@@ -15,6 +15,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Common
 {
     public class Utility
     {
+        /// <summary>
+        /// Name of the input parameter that carries the record a plug-in runs on.
+        /// </summary>
+        public const string Target = "Target";
 
         public static T ToObjectFromJSON<T>(string json)
         {
