@@ -337,11 +337,11 @@ namespace TelriNia.Xrm.Common
                     xDoc.XmlResolver = null;
                     xDoc.LoadXml(fetchExp.Query.ToString());
 
-                    XmlNodeList nds = xDoc.DocumentElement.GetElementsByTagName("condition");
+                    XmlNodeList nds = xDoc.DocumentElement.GetElementsByTagName("filter");
 
                     foreach (XmlNode node in nds)
                     {
-                        if (node.Name.Contains("condition"))
+                        if (node.Name.Contains("filter"))
                         {
                             if (nds.Count >= 1)
                             {
@@ -369,7 +369,7 @@ namespace TelriNia.Xrm.Common
                                 }
 
                                 collConditions = filterExp.Conditions;
-                                // Only the first condition element is used.
+                                // Only the first filter element is used.
                                 break;
                             }
                         }
