@@ -291,7 +291,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
             tracingSvc.Trace("[SupportFormExtension][Execute] - Get Feature Code");
             // Every value here comes from the constructor's parameter dictionary plus one feature
             // lookup. A missing key throws and ends up as a failed result.
-            GetFeatureMetadata(_extensionParams, svc, tracingSvc, out _featureCode, out _powerPackName, out _powerPackVersion, out _supportPageUrl, out _featurePortalUrl);
+            GetFeatureMetadata(_extensionParams, svc, tracingSvc, out _powerPackVersion, out _powerPackName, out _featureCode, out _supportPageUrl, out _featurePortalUrl);
 
             tracingSvc.Trace("[SupportFormExtension][Execute] - FeatureCode = " + (FeatureCode ?? ""));
             tracingSvc.Trace("[SupportFormExtension][Execute] - PowerPackName = " + (PowerPackName ?? ""));
