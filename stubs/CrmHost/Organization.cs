@@ -89,8 +89,8 @@ namespace CrmHost
                 new Entity("systemuser", Guid.NewGuid()) { ["firstname"] = "Former", ["lastname"] = "User", ["isdisabled"] = true },
                 new Entity("ppfia_feature", Guid.NewGuid()) { ["ppfia_featurecode"] = "PowerCopy", ["ppfia_name"] = "PowerCopyLicenseKey" },
                 new Entity("pluginassembly", idAssembly) { ["name"] = "TelriNia.Xrm.PowerPack" },
-                new Entity("sdkmessageprocessingstep", idStep) { ["name"] = "POExtensionPlugin: RetrieveMultiple of powerpack_powercopy_config", ["pluginassemblyid"] = idAssembly },
-                new Entity("sdkmessageprocessingstepimage", Guid.NewGuid()) { ["name"] = "preDelete", ["sdkmessageprocessingstepid"] = idStep },
+                new Entity("sdkmessageprocessingstep", idStep) { ["name"] = "POExtensionPlugin: RetrieveMultiple of powerpack_powercopy_config", ["pluginassemblyid"] = new EntityReference("pluginassembly", idAssembly) },
+                new Entity("sdkmessageprocessingstepimage", Guid.NewGuid()) { ["name"] = "preDelete", ["sdkmessageprocessingstepid"] = new EntityReference("sdkmessageprocessingstep", idStep) },
                 new Entity("webresource", Guid.NewGuid()) { ["name"] = "powerpack_/settings.html" }
             });
             Context.CallerProperties.CallerId = new EntityReference("systemuser", UserId);
