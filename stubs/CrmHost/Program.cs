@@ -10,6 +10,10 @@ namespace CrmHost
     {
         public static int Main(string[] args)
         {
+            // The RSA public keys in this copy are not valid moduli: BouncyCastle takes them only
+            // behind its own switch, set here for this process alone. Every key is still checked.
+            Environment.SetEnvironmentVariable("Org.BouncyCastle.Rsa.AllowUnsafeModulus", "true");
+
             if (args.Length < 1)
             {
                 Console.Error.WriteLine("usage: CrmHost <ExtensionName> [input]");

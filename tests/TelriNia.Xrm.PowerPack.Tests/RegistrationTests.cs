@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using System.Xml;
 using CrmHost;
 using TelriNia.Xrm.Common;
+using TelriNia.Xrm.PowerPack.Registration;
+using TelriNia.Xrm.PowerPack.RegistrationService;
 using Xunit;
 
 namespace TelriNia.Xrm.PowerPack.Tests
@@ -34,11 +37,38 @@ namespace TelriNia.Xrm.PowerPack.Tests
         }
 
         [Fact]
-        public void RetrieveAndUnsubscribeReachTheServiceAndReportItsRefusal()
+        public void EveryActionReachesTheServiceAndReportsItsRefusal()
         {
             Organization org = Organization.Installed();
             Assert.Equal(Refusal("When retrieving pricing plans"), org.QueryExtension("Registration", "Action=Retrieve"));
             Assert.Equal(Refusal("When Unsubscribing"), org.QueryExtension("Registration", "Action=Unsubscribe"));
+            Assert.Equal(Refusal("When submitting the form"), org.QueryExtension("Registration", "Action=Submit&Plan=Basic&CaptchaFriendlyCode=x7"));
+            Assert.Equal(Refusal("When getting the LicenseKey from the cloud"), org.QueryExtension("Registration", "Action=GetLicenseKey"));
+            // No key is stored, so the status check asks the service, which refuses.
+            Assert.Equal(Refusal("When getting the LicenseKey from the cloud"), org.QueryExtension("Registration", "Action=GetLicenseKeyStatus"));
+        }
+
+        [Fact]
+        public void UserCountEncryptsIntoWholeBlocks()
+        {
+            Organization org = Organization.Installed();
+            var info = new OrgFeatureInfo { FeatureCode = "PowerCopyLicenseKey", OrgId = org.OrganizationId, UniqueOrgName = "telrinia;" + new string('x', 60) };
+
+            byte[] abytEncrypted = Convert.FromBase64String(UserCount.GetEncryptedCount(info, org.Service));
+
+            // timestamp;feature code;org id;org name without its ';';2 active users, in UTF-16 at 117 bytes a block.
+            string strPlain = DateTime.UtcNow.ToBinary() + ";" + info.FeatureCode + ";" + info.OrgId + ";" + info.UniqueOrgName.Replace(";", "") + ";2";
+            Assert.Equal(128 * ((2 * strPlain.Length + 116) / 117), abytEncrypted.Length);
+            Assert.True(abytEncrypted.Length > 128);
+        }
+
+        [Fact]
+        public void KeyThatDoesNotVerifyIsRefused()
+        {
+            // 8 bytes of expiry, then signature bytes that the public key does not verify.
+            byte[] abytKey = BitConverter.GetBytes(DateTime.UtcNow.AddYears(1).ToBinary()).Concat(Enumerable.Range(1, 16).Select(i => (byte)i)).ToArray();
+            Exception ex = Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ValidateKeyGetExpirationDate(Convert.ToBase64String(abytKey), Guid.NewGuid(), "telrinia", "PowerCopyLicenseKey"));
+            Assert.IsNotType<TypeInitializationException>(ex);
         }
 
         [Fact]

@@ -48,6 +48,14 @@ namespace Org.BouncyCastle.Crypto.Prng
             }
         }
 
+#if NET
+        public void AddSeedMaterial(
+            ReadOnlySpan<byte> inSeed)
+        {
+            AddSeedMaterial(inSeed.ToArray());
+        }
+#endif
+
         public void AddSeedMaterial(
             long rSeed)
         {
@@ -64,6 +72,16 @@ namespace Org.BouncyCastle.Crypto.Prng
         {
             NextBytes(bytes, 0, bytes.Length);
         }
+
+#if NET
+        public void NextBytes(
+            Span<byte> bytes)
+        {
+            byte[] buffer = new byte[bytes.Length];
+            NextBytes(buffer);
+            buffer.CopyTo(bytes);
+        }
+#endif
 
         public void NextBytes(
             byte[] bytes,
@@ -188,6 +206,14 @@ namespace Org.BouncyCastle.Crypto.Prng
             }
         }
 
+#if NET
+        public virtual void AddSeedMaterial(
+            ReadOnlySpan<byte> seed)
+        {
+            AddSeedMaterial(seed.ToArray());
+        }
+#endif
+
         public virtual void AddSeedMaterial(
             long seed)
         {
@@ -203,6 +229,16 @@ namespace Org.BouncyCastle.Crypto.Prng
         {
             DoNextBytes(bytes, 0, bytes.Length);
         }
+
+#if NET
+        public virtual void NextBytes(
+            Span<byte> bytes)
+        {
+            byte[] buffer = new byte[bytes.Length];
+            NextBytes(buffer);
+            buffer.CopyTo(bytes);
+        }
+#endif
 
         public virtual void NextBytes(
             byte[] bytes,
