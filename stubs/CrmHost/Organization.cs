@@ -9,6 +9,7 @@ using System.Xml;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.Enums;
 using FakeXrmEasy.Abstractions.Middleware;
+using FakeXrmEasy.Extensions;
 using FakeXrmEasy.FakeMessageExecutors;
 using FakeXrmEasy.Middleware;
 using FakeXrmEasy.Middleware.Crud;
@@ -17,6 +18,7 @@ using FakeXrmEasy.Plugins;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
 
@@ -70,8 +72,8 @@ namespace CrmHost
 
         /// <summary>
         /// The organization as an installed PowerPack finds it: the organization record, the calling
-        /// user and two others (one disabled), the feature record, and the PowerPack's plug-in assembly
-        /// with a step, a step image and a web resource.
+        /// user and two others (one disabled), the feature record, the PowerPack's plug-in assembly
+        /// with a step, a step image and a web resource, and the metadata of account.
         /// </summary>
         public void SeedInstalledPowerPack()
         {
@@ -93,7 +95,36 @@ namespace CrmHost
                 new Entity("sdkmessageprocessingstepimage", Guid.NewGuid()) { ["name"] = "preDelete", ["sdkmessageprocessingstepid"] = new EntityReference("sdkmessageprocessingstep", idStep) },
                 new Entity("webresource", Guid.NewGuid()) { ["name"] = "powerpack_/settings.html" }
             });
+            Context.InitializeMetadata(AccountMetadata());
             Context.CallerProperties.CallerId = new EntityReference("systemuser", UserId);
+        }
+
+        /// <summary>
+        /// The metadata of account, the entity that the copy examples use, as Dynamics answers it for
+        /// these attributes.
+        /// </summary>
+        private static EntityMetadata AccountMetadata()
+        {
+            var metadata = new EntityMetadata { LogicalName = "account" };
+            metadata.SetSealedPropertyValue("PrimaryIdAttribute", "accountid");
+            metadata.SetAttributeCollection(new[]
+            {
+                Attribute(new UniqueIdentifierAttributeMetadata(), "accountid", true, false),
+                Attribute(new StringAttributeMetadata(), "name", true, true),
+                Attribute(new MoneyAttributeMetadata(), "revenue", true, true),
+                Attribute(new PicklistAttributeMetadata(), "industrycode", true, true),
+                Attribute(new LookupAttributeMetadata(), "primarycontactid", true, true),
+                Attribute(new IntegerAttributeMetadata(), "numberofemployees", false, true)
+            });
+            return metadata;
+        }
+
+        private static AttributeMetadata Attribute(AttributeMetadata attribute, string strName, bool bValidForCreate, bool bValidForUpdate)
+        {
+            attribute.LogicalName = strName;
+            attribute.SetSealedPropertyValue("IsValidForCreate", bValidForCreate);
+            attribute.SetSealedPropertyValue("IsValidForUpdate", bValidForUpdate);
+            return attribute;
         }
 
         /// <summary>

@@ -6,16 +6,61 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPack.PowerCopy.Plugins;
 using TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy;
+using TelriNia.Xrm.PowerPack.Registration;
 using Xunit;
 
 namespace TelriNia.Xrm.PowerPack.Tests
 {
+    /// <summary>
+    /// The licence check keeps its last positive result in statics, so the tests that pass it and those
+    /// that are refused by it run apart from the rest.
+    /// </summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class LicenceCheckCollection
+    {
+        public const string Name = "Licence check";
+    }
+
+    /// <summary>
+    /// A test's own way behind the licence check: records a recent positive result, as a verified key
+    /// would, and sets it back to none.
+    /// </summary>
+    public class LicenceCheck : LicenseKeyStatus
+    {
+        private LicenceCheck() : base(null, null, Guid.Empty, null, null)
+        {
+        }
+
+        public static void Pass()
+        {
+            SetLastPositiveResult();
+        }
+
+        public static void Reset()
+        {
+            s_dtLastPositiveResult = DateTime.MinValue;
+        }
+    }
+
+    [Collection(LicenceCheckCollection.Name)]
     public class PowerCopyTests
     {
-        private static Entity Created(Organization org, Entity entity)
+        internal static Entity Created(Organization org, Entity entity)
         {
             entity.Id = org.Service.Create(entity);
             return entity;
+        }
+
+        internal static Entity CopyRequest(Organization org, Guid idSource)
+        {
+            return Created(org, new Entity("powerpack_copyrecord") { ["powercopy_entityname"] = "account", ["powercopy_newrecordid"] = idSource.ToString() });
+        }
+
+        internal static void Copy(Organization org, Entity request)
+        {
+            XrmFakedPluginExecutionContext pctx = org.PluginContext("Create", "powerpack_copyrecord", 40);
+            pctx.InputParameters["Target"] = request;
+            org.Run(new CopyRecord(), pctx);
         }
 
         [Fact]
@@ -24,11 +69,9 @@ namespace TelriNia.Xrm.PowerPack.Tests
             Organization org = Organization.Installed();
             Entity source = Created(org, new Entity("account") { ["name"] = "Contoso" });
             Created(org, new Entity("copydefinition") { ["powercopy_entityname"] = "account", ["powercopy_fieldstocopy"] = "[{\"attributeLogicalName\":\"name\"}]" });
-            Entity request = Created(org, new Entity("powerpack_copyrecord") { ["powercopy_entityname"] = "account", ["powercopy_newrecordid"] = source.Id.ToString() });
+            Entity request = CopyRequest(org, source.Id);
 
-            XrmFakedPluginExecutionContext pctx = org.PluginContext("Create", "powerpack_copyrecord", 40);
-            pctx.InputParameters["Target"] = request;
-            Assert.ThrowsAny<Exception>(() => org.Run(new CopyRecord(), pctx));
+            Assert.IsNotType<TypeInitializationException>(Assert.ThrowsAny<Exception>(() => Copy(org, request)));
 
             Assert.Single(org.Context.CreateQuery("account"));
             Assert.False(org.Service.Retrieve("powerpack_copyrecord", request.Id, new ColumnSet(true)).Contains("powerpack_copystatusoption"));
@@ -84,6 +127,73 @@ namespace TelriNia.Xrm.PowerPack.Tests
             Organization org = Organization.Installed();
             Assert.Contains("configuration problem", Assert.Throws<Exception>(() => RemoveSolution(org, null)).Message);
             Assert.Contains("'ismanaged'", Assert.Throws<Exception>(() => RemoveSolution(org, new Entity("solution"))).Message);
+        }
+    }
+
+    [Collection(LicenceCheckCollection.Name)]
+    public class PowerCopyBehindTheLicenceCheckTests : IDisposable
+    {
+        public PowerCopyBehindTheLicenceCheckTests()
+        {
+            LicenceCheck.Pass();
+        }
+
+        public void Dispose()
+        {
+            LicenceCheck.Reset();
+        }
+
+        [Fact]
+        public void CopyRecordCopiesTheDefinitionsValidFields()
+        {
+            Organization org = Organization.Installed();
+            var contact = new EntityReference("contact", Guid.NewGuid());
+            Entity source = PowerCopyTests.Created(org, new Entity("account")
+            {
+                ["name"] = "Contoso", ["revenue"] = new Money(1250.5m), ["industrycode"] = new OptionSetValue(7),
+                ["primarycontactid"] = contact, ["numberofemployees"] = 40
+            });
+            PowerCopyTests.Created(org, new Entity("copydefinition")
+            {
+                ["powercopy_entityname"] = "account",
+                ["powercopy_fieldstocopy"] = "[" + string.Join(",", new[] { "accountid", "name", "revenue", "industrycode", "primarycontactid", "numberofemployees" }
+                                                                      .Select(strName => "{\"attributeLogicalName\":\"" + strName + "\"}")) + "]"
+            });
+            Entity request = PowerCopyTests.CopyRequest(org, source.Id);
+
+            PowerCopyTests.Copy(org, request);
+
+            Entity copy = org.Context.CreateQuery("account").Single(a => a.Id != source.Id);
+            Assert.Equal("Contoso", copy.GetAttributeValue<string>("name"));
+            Assert.Equal(1250.5m, copy.GetAttributeValue<Money>("revenue").Value);
+            Assert.Equal(7, copy.GetAttributeValue<OptionSetValue>("industrycode").Value);
+            Assert.Equal(contact, copy.GetAttributeValue<EntityReference>("primarycontactid"));
+            Assert.False(copy.Contains("numberofemployees"));
+
+            Entity done = org.Service.Retrieve("powerpack_copyrecord", request.Id, new ColumnSet(true));
+            Assert.Equal(986870001, done.GetAttributeValue<OptionSetValue>("powerpack_copystatusoption").Value);
+            Assert.Equal(copy.Id.ToString(), done.GetAttributeValue<string>("powerpack_name"));
+        }
+
+        [Theory]
+        [InlineData(null, "Invalid Copy Definition For Entityname: account")]
+        [InlineData("[]", "No PowerCopy Attributes Found For Entity account")]
+        public void CopyWithoutAUsableDefinitionMarksTheRequestFailedAndRethrows(string strFieldsToCopy, string strError)
+        {
+            Organization org = Organization.Installed();
+            Entity source = PowerCopyTests.Created(org, new Entity("account") { ["name"] = "Contoso" });
+            if (strFieldsToCopy != null)
+            {
+                PowerCopyTests.Created(org, new Entity("copydefinition") { ["powercopy_entityname"] = "account", ["powercopy_fieldstocopy"] = strFieldsToCopy });
+            }
+            Entity request = PowerCopyTests.CopyRequest(org, source.Id);
+
+            Assert.Equal(strError, Assert.ThrowsAny<Exception>(() => PowerCopyTests.Copy(org, request)).Message);
+
+            Entity failed = org.Service.Retrieve("powerpack_copyrecord", request.Id, new ColumnSet(true));
+            Assert.Equal(986870002, failed.GetAttributeValue<OptionSetValue>("powerpack_copystatusoption").Value);
+            Assert.Contains(strError, failed.GetAttributeValue<string>("powerpack_exceptionandstacktrace"));
+            Assert.Single(org.Context.CreateQuery("account"));
         }
     }
 }
