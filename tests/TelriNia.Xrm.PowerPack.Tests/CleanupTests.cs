@@ -19,9 +19,12 @@ namespace TelriNia.Xrm.PowerPack.Tests
         }
 
         [Fact]
-        public void ClearOptionDeletesTheStepImagesTheAssemblyAndTheWebResource()
+        public void ClearOptionDeletesTheStepImagesStepsTypesTheAssemblyAndTheWebResource()
         {
             Organization org = Organization.Installed();
+            var assembly = new EntityReference("pluginassembly", org.Context.CreateQuery("pluginassembly").Single().Id);
+            org.Service.Create(new Entity("sdkmessageprocessingstep") { ["name"] = "without images", ["pluginassemblyid"] = assembly });
+            org.Service.Create(new Entity("plugintype") { ["name"] = "POExtensionPlugin", ["pluginassemblyid"] = assembly });
             Assert.Equal(Exist, org.QueryExtension("Cleanup", null));
             Assert.Equal(1, Count(org, "sdkmessageprocessingstepimage"));
 
@@ -30,6 +33,8 @@ namespace TelriNia.Xrm.PowerPack.Tests
 
             Assert.Equal(NoneExist, org.QueryExtension("Cleanup", null));
             Assert.Equal(0, Count(org, "sdkmessageprocessingstepimage"));
+            Assert.Equal(0, Count(org, "sdkmessageprocessingstep"));
+            Assert.Equal(0, Count(org, "plugintype"));
             Assert.Equal(0, Count(org, "pluginassembly"));
             Assert.Equal(0, Count(org, "webresource"));
         }
@@ -50,6 +55,26 @@ namespace TelriNia.Xrm.PowerPack.Tests
 
             org.QueryExtension("Cleanup", ConfigurationOptionsManager.ClearOption);
             RunValidator(org, strConfig);
+        }
+
+        [Fact]
+        public void EachValidatorStepKeepsItsOwnConfig()
+        {
+            Organization org = Organization.Installed();
+            string strConfig = Organization.ConfigFile("SolutionComponentValidator.xml");
+            var validator = new SolutionComponentValidator(strConfig, null);
+            new SolutionComponentValidator(strConfig.Replace("TelriNia PowerPack", "Other PowerPack"), null);
+
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => org.Run(validator, org.PluginContext("Delete", "solution", 10)));
+            Assert.StartsWith("TelriNia PowerPack cannot", ex.Message);
+        }
+
+        [Fact]
+        public void ComponentsAreMatchedOnTheManagersNameField()
+        {
+            Organization org = Organization.Installed();
+            Assert.True(new SolutionComponentManager("systemuser", "firstname", new[] { "Dana", "Sam" }, org.Service).AllExist());
+            Assert.False(new SolutionComponentManager("systemuser", "firstname", new[] { "Dana", "Nobody" }, org.Service).AllExist());
         }
 
         [Theory]

@@ -12,10 +12,9 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
     public class SolutionComponentValidator : IPlugin
     {
         /// <summary>
-        /// Static, so the last constructed instance's config is shared by every instance in the
-        /// process.
+        /// Each registered step keeps the config it was constructed with.
         /// </summary>
-        private static string _unsecureConfig;
+        private string _unsecureConfig;
 
         public SolutionComponentValidator(string unsecureConfig, string secureConfig)
         {

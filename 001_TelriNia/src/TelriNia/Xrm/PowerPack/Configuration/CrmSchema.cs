@@ -8,6 +8,7 @@ namespace TelriNia.Xrm.PowerPack.Configuration
         public const string PluginAssemblyEntityName = "pluginassembly";
         public const string SdkMessageProcessingStepEntityName = "sdkmessageprocessingstep";
         public const string SdkMessageProcessingStepImageEntityName = "sdkmessageprocessingstepimage";
+        public const string PluginTypeEntityName = "plugintype";
 
         public static class PluginAssembly
         {
@@ -23,6 +24,7 @@ namespace TelriNia.Xrm.PowerPack.Configuration
         public static class SdkMessageProcessingStep
         {
             public const string Id = "sdkmessageprocessingstepid";
+            public const string _Alias = "step";
         }
 
         public static class SdkMessageProcessingStepImage

@@ -2,6 +2,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
 namespace TelriNia.Xrm.PowerPack.Configuration
@@ -137,7 +138,7 @@ namespace TelriNia.Xrm.PowerPack.Configuration
                 {
                     // The match is an exact, case-sensitive string comparison; if several records
                     // carry the same name, only the first one returned is used.
-                    if (ent.GetAttributeValue<string>(CrmSchema.PluginAssembly.Name) == m_astrNames[i])
+                    if (ent.GetAttributeValue<string>(m_strNameField) == m_astrNames[i])
                     {
                         asr[i].Found = true;
                         asr[i].Id = ent.Id;
@@ -200,8 +201,8 @@ namespace TelriNia.Xrm.PowerPack.Configuration
         }
 
         /// <summary>
-        /// Joins assembly to steps to step images, deletes each image found and then deletes the
-        /// assembly. The query filters by name, not by the given Id.
+        /// Joins assembly to steps to step images, deletes each image found, then each step, the
+        /// assembly's plug-in types and the assembly. The query filters by name, not by the given Id.
         /// </summary>
         protected void DeletePluginAssembly(string strPluginAssemblyName, Guid idPlugInAssembly)
         {
@@ -209,12 +210,15 @@ namespace TelriNia.Xrm.PowerPack.Configuration
             query.ColumnSet = new ColumnSet(CrmSchema.PluginAssembly.Id);
             query.Criteria.AddCondition(CrmSchema.PluginAssembly.Name, ConditionOperator.Equal, strPluginAssemblyName);
 
-            // Inner joins mean rows come back only for assemblies that have steps with images; an
-            // assembly with none is still deleted at the end.
+            // The inner join means rows come back only for assemblies that have steps, one for each
+            // image of a step or for a step without images; an assembly with none is still deleted at
+            // the end.
             LinkEntity plugin = new LinkEntity(CrmSchema.PluginAssemblyEntityName, CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.PluginAssembly.Id, CrmSchema.PluginAssembly.Id, JoinOperator.Inner);
+            plugin.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStep.Id);
+            plugin.EntityAlias = CrmSchema.SdkMessageProcessingStep._Alias;
             query.LinkEntities.Add(plugin);
 
-            LinkEntity step = new LinkEntity(CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.SdkMessageProcessingStepImageEntityName, CrmSchema.SdkMessageProcessingStep.Id, CrmSchema.SdkMessageProcessingStep.Id, JoinOperator.Inner);
+            LinkEntity step = new LinkEntity(CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.SdkMessageProcessingStepImageEntityName, CrmSchema.SdkMessageProcessingStep.Id, CrmSchema.SdkMessageProcessingStep.Id, JoinOperator.LeftOuter);
             step.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStepImage.PrimaryKeyAttribute);
             step.EntityAlias = CrmSchema.SdkMessageProcessingStepImage._Alias;
             plugin.LinkEntities.Add(step);
@@ -222,20 +226,36 @@ namespace TelriNia.Xrm.PowerPack.Configuration
             // Columns from a linked entity come back as AliasedValue under the key
             // alias.attribute.
             string strAliasedKey = CrmSchema.SdkMessageProcessingStepImage._Alias + "." + CrmSchema.SdkMessageProcessingStepImage.PrimaryKeyAttribute;
+            string strStepKey = CrmSchema.SdkMessageProcessingStep._Alias + "." + CrmSchema.SdkMessageProcessingStep.Id;
+            List<Guid> lstSteps = new List<Guid>();
 
             var results = m_svc.RetrieveMultiple(query);
 
             foreach (var result in results.Entities)
             {
-                // Each row carries one image key; rows without it are skipped.
+                // Each row carries at most one image key; rows without it delete no image.
                 if (result.Attributes.ContainsKey(strAliasedKey))
                 {
                     Guid idImage = (Guid)(result.GetAttributeValue<AliasedValue>(strAliasedKey).Value);
 
                     m_svc.Delete(CrmSchema.SdkMessageProcessingStepImageEntityName, (Guid)idImage);
                 }
+
+                Guid idStep = (Guid)(result.GetAttributeValue<AliasedValue>(strStepKey).Value);
+                if (!lstSteps.Contains(idStep))
+                    lstSteps.Add(idStep);
             }
-            // The assembly is deleted only after all of its images have been removed.
+
+            // The steps go once their images are removed, then the plug-in types that they ran.
+            foreach (Guid idStep in lstSteps)
+                m_svc.Delete(CrmSchema.SdkMessageProcessingStepEntityName, idStep);
+
+            QueryExpression queryTypes = new QueryExpression(CrmSchema.PluginTypeEntityName);
+            queryTypes.Criteria.AddCondition(CrmSchema.PluginAssembly.Id, ConditionOperator.Equal, idPlugInAssembly);
+            foreach (var type in m_svc.RetrieveMultiple(queryTypes).Entities)
+                m_svc.Delete(CrmSchema.PluginTypeEntityName, type.Id);
+
+            // The assembly is deleted only after all of its images, steps and types have been removed.
             m_svc.Delete(CrmSchema.PluginAssemblyEntityName, idPlugInAssembly);
         }
     }

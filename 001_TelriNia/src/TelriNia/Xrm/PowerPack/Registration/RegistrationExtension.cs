@@ -70,7 +70,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
             #endregion
 
             // See what action they want to perform!
-            switch (m_dctParams["Action"])
+            switch (m_dctParams.ContainsKey("Action") ? m_dctParams["Action"] : null)
             {
                 case "Retrieve": return new RetrieveResponseWrapper(CloudCallRetrieve()).ToJSONString();
                 case "Submit":
@@ -118,10 +118,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
             {
                 // A faulted WCF channel throws on Close, so it has to be aborted instead. Close is
                 // still used otherwise, so that the session ends gracefully.
-                if (clt.State != CommunicationState.Faulted)
+                if (clt != null && clt.State != CommunicationState.Faulted)
                     clt.Close();
                 else
-                    clt.Abort();
+                    clt?.Abort();
             }
 
             // A service-side error comes back through the out parameter rather than as a fault. It
@@ -162,10 +162,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (clt.State != CommunicationState.Faulted)
+                if (clt != null && clt.State != CommunicationState.Faulted)
                     clt.Close();
                 else
-                    clt.Abort();
+                    clt?.Abort();
             }
 
             if (verr != null)
@@ -195,10 +195,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (clt.State != CommunicationState.Faulted)
+                if (clt != null && clt.State != CommunicationState.Faulted)
                     clt.Close();
                 else
-                    clt.Abort();
+                    clt?.Abort();
             }
 
             if (verr != null)
@@ -229,10 +229,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (clt.State != CommunicationState.Faulted)
+                if (clt != null && clt.State != CommunicationState.Faulted)
                     clt.Close();
                 else
-                    clt.Abort();
+                    clt?.Abort();
             }
 
             if (verr != null)
