@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using CrmHost;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPack.PowerCopy.Plugins;
 using TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy;
@@ -111,14 +113,38 @@ namespace TelriNia.Xrm.PowerPack.Tests
         }
 
         [Fact]
-        public void ManagedSolutionStaysWhileAPublisherExists()
+        public void ManagedSolutionStaysWhileACopyDefinitionUsesItsEntities()
         {
             Organization org = Organization.Installed();
-            Created(org, new Entity("publisher") { ["customizationprefix"] = "powerpack" });
+            EntityReference contoso = Created(org, new Entity("publisher") { ["customizationprefix"] = "contoso" }).ToEntityReference();
+            EntityReference fabrikam = Created(org, new Entity("publisher") { ["customizationprefix"] = "fabrikam" }).ToEntityReference();
+            Created(org, new Entity("copydefinition") { ["powercopy_entityname"] = "contoso_project" });
 
-            var ex = Assert.Throws<InvalidPluginExecutionException>(() => RemoveSolution(org, new Entity("solution") { ["ismanaged"] = true }));
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => RemoveSolution(org, new Entity("solution") { ["ismanaged"] = true, ["publisherid"] = contoso }));
             Assert.Equal("This solution cannot be removed while its definitions are still in use.", ex.Message);
-            RemoveSolution(org, new Entity("solution") { ["ismanaged"] = false });
+            RemoveSolution(org, new Entity("solution") { ["ismanaged"] = true, ["publisherid"] = fabrikam });
+            RemoveSolution(org, new Entity("solution") { ["ismanaged"] = false, ["publisherid"] = contoso });
+        }
+
+        public static TheoryData<AttributeTypeCode, object> TypedValues()
+        {
+            return new TheoryData<AttributeTypeCode, object>
+            {
+                { AttributeTypeCode.Owner, new EntityReference("systemuser", Guid.NewGuid()) },
+                { AttributeTypeCode.Status, new OptionSetValue(2) },
+                { AttributeTypeCode.Uniqueidentifier, Guid.NewGuid() },
+                { AttributeTypeCode.BigInt, 5000000000L }
+            };
+        }
+
+        [Theory]
+        [MemberData(nameof(TypedValues))]
+        public void CopiedFieldsKeepTheirType(AttributeTypeCode type, object value)
+        {
+            var source = new Entity("account", Guid.NewGuid()) { ["field"] = value };
+            Entity copy = new CopyRecord().AssociateAttributes(new Dictionary<string, AttributeTypeCode?> { ["field"] = type }, source, "account",
+                                                                 Organization.Installed().Context.GetTracingService());
+            Assert.Equal(value, copy["field"]);
         }
 
         [Fact]

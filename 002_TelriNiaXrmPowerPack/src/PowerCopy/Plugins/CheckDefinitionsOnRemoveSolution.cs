@@ -34,21 +34,27 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins
 			if (!solutionPreImage.Contains("ismanaged"))
 				throw new Exception("Solution is missing the 'ismanaged' attribute, but this should be here.");
 
-			// Boolean.ToString gives "True", so only a managed solution reaches the publisher
+			// Boolean.ToString gives "True", so only a managed solution reaches the definitions
 			// check.
 			if (solutionPreImage["ismanaged"].ToString() == "True")
 			{
-				// Any publisher record at all blocks the delete. TopCount 1 is enough to know
-				// whether one exists.
+				// The solution's publisher gives the prefix of the entities that the solution brings.
 				QueryExpression query = new QueryExpression("publisher");
 				query.ColumnSet.AddColumns("customizationprefix", "publisherid");
+				query.Criteria.AddCondition("publisherid", ConditionOperator.Equal, solutionPreImage.GetAttributeValue<EntityReference>("publisherid").Id);
 				query.TopCount = 1;
 				EntityCollection ec = service.RetrieveMultiple(query);
 
 				if (ec.Entities.Count > 0)
 				{
-					// Cancel delete of the managed solution while a publisher record exists.
-					throw new InvalidPluginExecutionException(string.Empty + "This solution cannot be removed while its definitions are still in use.");
+					// TopCount 1 is enough to know whether a copy definition of such an entity exists.
+					QueryExpression queryDefinitions = new QueryExpression("copydefinition");
+					queryDefinitions.Criteria.AddCondition("powercopy_entityname", ConditionOperator.BeginsWith, ec.Entities[0].GetAttributeValue<string>("customizationprefix") + "_");
+					queryDefinitions.TopCount = 1;
+
+					// Cancel delete of the managed solution while a copy definition uses one of its entities.
+					if (service.RetrieveMultiple(queryDefinitions).Entities.Count > 0)
+						throw new InvalidPluginExecutionException(string.Empty + "This solution cannot be removed while its definitions are still in use.");
 				}
 			}
 

@@ -215,9 +215,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                                         newEntity[key] = originalRecord.Attributes[key];
                                         break;
                                     case AttributeTypeCode.Owner: // EntityReference
-                                        // Writes the owner's id as a string rather than the
-                                        // retrieved EntityReference.
-                                        newEntity[key] = originalRecord.GetAttributeValue<EntityReference>(key).Id.ToString();
+                                        newEntity[key] = originalRecord.Attributes[key];
                                         break;
                                     case AttributeTypeCode.Money: // Money
                                         // Builds a new Money from the source amount. A null Money
@@ -231,12 +229,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                                         newEntity[key] = originalRecord.Attributes[key];
                                         break;
                                     case AttributeTypeCode.Status: // OptionSetValue
-                                        // Writes the status code as text, not as an
-                                        // OptionSetValue.
-                                        newEntity[key] = originalRecord.GetAttributeValue<OptionSetValue>(key).Value.ToString();
+                                        newEntity[key] = originalRecord.Attributes[key];
                                         break;
                                     case AttributeTypeCode.ManagedProperty: // BooleanManagedProperty
-                                        newEntity[key] = originalRecord.GetAttributeValue<BooleanManagedProperty>(key).Value.ToString();
+                                        newEntity[key] = originalRecord.GetAttributeValue<BooleanManagedProperty>(key);
                                         break;
                                     case AttributeTypeCode.Boolean: // bool
                                         newEntity[key] = originalRecord.GetAttributeValue<bool>(key);
@@ -247,8 +243,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                                     case AttributeTypeCode.Integer: // int
                                         newEntity[key] = originalRecord.GetAttributeValue<int>(key);
                                         break;
-                                    case AttributeTypeCode.BigInt: // int
-                                        newEntity[key] = originalRecord.GetAttributeValue<int>(key);
+                                    case AttributeTypeCode.BigInt: // long
+                                        newEntity[key] = originalRecord.GetAttributeValue<long>(key);
                                         break;
                                     case AttributeTypeCode.PartyList: // EntityReference
                                         newEntity[key] = originalRecord.GetAttributeValue<EntityReference>(key);
@@ -269,9 +265,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                                         newEntity[key] = originalRecord.GetAttributeValue<string>(key);
                                         break;
                                     case AttributeTypeCode.Uniqueidentifier: // guid
-                                        // Reads the value as an EntityReference and keeps only its
-                                        // Id.
-                                        newEntity[key] = originalRecord.GetAttributeValue<EntityReference>(key).Id;
+                                        newEntity[key] = originalRecord.GetAttributeValue<Guid>(key);
                                         break;
                                     case AttributeTypeCode.CalendarRules: // Entity
                                         newEntity[key] = originalRecord.GetAttributeValue<Entity>(key);
