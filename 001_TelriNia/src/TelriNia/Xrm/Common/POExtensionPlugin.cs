@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.Common
         /// Constructor signature an extension may offer to receive its merged parameters;
         /// GetExtension checks for it before choosing how to instantiate.
         /// </summary>
-        protected static Type[] s_atypDictionary = new Type[1] { Type.GetType("System.Collections.Generic.Dictionary`2[System.String,System.String]") };
+        protected static Type[] s_atypDictionary = new Type[] { typeof(Dictionary<string, string>) };
 
         /// <summary>
         /// Any parse error is swallowed, so a malformed or partly parsed config leaves some fields
@@ -134,15 +134,10 @@ namespace TelriNia.Xrm.Common
             {
                 if (node.Name == "Param")
                 {
-                    switch (node.Attributes["Name"].Value) 
-                    {
-                        default:
-                            string strKey = node.Attributes["Name"].Value;
-                            string strValue = node.InnerText.Trim();
+                    string strKey = node.Attributes["Name"].Value;
+                    string strValue = node.InnerText.Trim();
 
-                            dctParams.Add(strKey, strValue);
-                            break;
-                    }
+                    dctParams.Add(strKey, strValue);
                 }
             }
 
@@ -335,7 +330,7 @@ namespace TelriNia.Xrm.Common
                     // Null resolver stops external entities or DTDs in the FetchXML from being
                     // fetched.
                     xDoc.XmlResolver = null;
-                    xDoc.LoadXml(fetchExp.Query.ToString());
+                    xDoc.LoadXml(fetchExp.Query);
 
                     XmlNodeList nds = xDoc.DocumentElement.GetElementsByTagName("filter");
 
@@ -357,9 +352,9 @@ namespace TelriNia.Xrm.Common
                                             // attribute and value attributes, regardless of the
                                             // operator written in the FetchXML.
                                             filterExp.AddCondition(new ConditionExpression(
-                                                node.ChildNodes[i].Attributes["attribute"].Value.ToString(),
+                                                node.ChildNodes[i].Attributes["attribute"].Value,
                                                 ConditionOperator.Equal,
-                                                node.ChildNodes[i].Attributes["value"].Value.ToString()));
+                                                node.ChildNodes[i].Attributes["value"].Value));
                                             filterExp.Conditions[i].ExtensionData = fetchExp.ExtensionData;
                                             filterExp.Conditions[i].EntityName = m_strEntityName;
                                         }
@@ -386,19 +381,19 @@ namespace TelriNia.Xrm.Common
         /// </summary>
         private void SetReturn(IPluginExecutionContext pipelineContext, string strKey, string strValue)
         {
-            EntityCollection collEntites = null;
+            EntityCollection collEntities = null;
             if (pipelineContext.OutputParameters.Contains("BusinessEntityCollection"))
             {
-                collEntites = (EntityCollection)pipelineContext.OutputParameters["BusinessEntityCollection"];
+                collEntities = (EntityCollection)pipelineContext.OutputParameters["BusinessEntityCollection"];
             } else
             {
-                collEntites = new EntityCollection(new List<Entity>());
-                pipelineContext.OutputParameters["BusinessEntityCollection"] = collEntites;
+                collEntities = new EntityCollection(new List<Entity>());
+                pipelineContext.OutputParameters["BusinessEntityCollection"] = collEntities;
             }
             
-            if (collEntites.Entities.Count > 0)
+            if (collEntities.Entities.Count > 0)
             {
-                collEntites.Entities[0][m_strValueFieldName] = strValue;
+                collEntities.Entities[0][m_strValueFieldName] = strValue;
             } else
             {
                 Entity entity = new Entity(m_strEntityName);
@@ -407,7 +402,7 @@ namespace TelriNia.Xrm.Common
                 entity[m_strNameFieldName] = strKey;
                 entity[m_strValueFieldName] = strValue;
 
-                collEntites.Entities.Add(entity);
+                collEntities.Entities.Add(entity);
             }
         }
     }
