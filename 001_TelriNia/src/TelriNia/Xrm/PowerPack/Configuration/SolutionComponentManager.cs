@@ -213,15 +213,15 @@ namespace TelriNia.Xrm.PowerPack.Configuration
             // The inner join means rows come back only for assemblies that have steps, one for each
             // image of a step or for a step without images; an assembly with none is still deleted at
             // the end.
-            LinkEntity plugin = new LinkEntity(CrmSchema.PluginAssemblyEntityName, CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.PluginAssembly.Id, CrmSchema.PluginAssembly.Id, JoinOperator.Inner);
-            plugin.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStep.Id);
-            plugin.EntityAlias = CrmSchema.SdkMessageProcessingStep._Alias;
-            query.LinkEntities.Add(plugin);
+            LinkEntity linkSteps = new LinkEntity(CrmSchema.PluginAssemblyEntityName, CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.PluginAssembly.Id, CrmSchema.PluginAssembly.Id, JoinOperator.Inner);
+            linkSteps.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStep.Id);
+            linkSteps.EntityAlias = CrmSchema.SdkMessageProcessingStep._Alias;
+            query.LinkEntities.Add(linkSteps);
 
-            LinkEntity step = new LinkEntity(CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.SdkMessageProcessingStepImageEntityName, CrmSchema.SdkMessageProcessingStep.Id, CrmSchema.SdkMessageProcessingStep.Id, JoinOperator.LeftOuter);
-            step.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStepImage.PrimaryKeyAttribute);
-            step.EntityAlias = CrmSchema.SdkMessageProcessingStepImage._Alias;
-            plugin.LinkEntities.Add(step);
+            LinkEntity linkImages = new LinkEntity(CrmSchema.SdkMessageProcessingStepEntityName, CrmSchema.SdkMessageProcessingStepImageEntityName, CrmSchema.SdkMessageProcessingStep.Id, CrmSchema.SdkMessageProcessingStep.Id, JoinOperator.LeftOuter);
+            linkImages.Columns = new ColumnSet(CrmSchema.SdkMessageProcessingStepImage.PrimaryKeyAttribute);
+            linkImages.EntityAlias = CrmSchema.SdkMessageProcessingStepImage._Alias;
+            linkSteps.LinkEntities.Add(linkImages);
 
             // Columns from a linked entity come back as AliasedValue under the key
             // alias.attribute.
@@ -238,7 +238,7 @@ namespace TelriNia.Xrm.PowerPack.Configuration
                 {
                     Guid idImage = (Guid)(result.GetAttributeValue<AliasedValue>(strAliasedKey).Value);
 
-                    m_svc.Delete(CrmSchema.SdkMessageProcessingStepImageEntityName, (Guid)idImage);
+                    m_svc.Delete(CrmSchema.SdkMessageProcessingStepImageEntityName, idImage);
                 }
 
                 Guid idStep = (Guid)(result.GetAttributeValue<AliasedValue>(strStepKey).Value);
