@@ -305,8 +305,8 @@ namespace TelriNia.Xrm.PowerPack.Registration
             //  rejected as too big (64KB) in the default seting
             HttpTransportBindingElement httpBinding = new HttpsTransportBindingElement()
             {
-                MaxBufferPoolSize = 2147483647,
-                MaxReceivedMessageSize = 2147483647,
+                MaxBufferPoolSize = int.MaxValue,
+                MaxReceivedMessageSize = int.MaxValue,
                 KeepAliveEnabled = false
             };
 
