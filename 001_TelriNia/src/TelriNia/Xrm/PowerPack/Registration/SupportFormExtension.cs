@@ -339,10 +339,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
             tracingSvc.Trace("[SupportFormExtension][GetORGMetadata] - OrgName = context.OrganizationName");
             // The name from the execution context wins; the organization's unique name is used
             // only when the context gives null.
-            orgName = context.OrganizationName ?? orgResponse.Detail.UniqueName ?? null;
+            orgName = context.OrganizationName ?? orgResponse.Detail.UniqueName;
 
             tracingSvc.Trace("[SupportFormExtension][GetORGMetadata] - OrgVersion =");
-            orgVersion = orgResponse.Detail.OrganizationVersion ?? null;
+            orgVersion = orgResponse.Detail.OrganizationVersion;
 
             tracingSvc.Trace("[SupportFormExtension][GetORGMetadata] - getting current active user count");
             // This is the same active-user figure that UserCount.GetCount reads.
@@ -394,13 +394,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
             QueryExpression qe = new QueryExpression("ppfia_feature");
             qe.ColumnSet = new ColumnSet("ppfia_name");
             qe.Criteria.AddCondition("ppfia_featurecode", ConditionOperator.Equal, functionName);
-            Entity retreivedFeature = svc.RetrieveMultiple(qe).Entities.FirstOrDefault();
+            Entity retrievedFeature = svc.RetrieveMultiple(qe).Entities.FirstOrDefault();
 
-            if (retreivedFeature != null)
+            if (retrievedFeature != null)
             {
-               if (retreivedFeature.Contains("ppfia_name"))
+               if (retrievedFeature.Contains("ppfia_name"))
                {
-                  featureCode = retreivedFeature.GetAttributeValue<string>("ppfia_name");
+                  featureCode = retrievedFeature.GetAttributeValue<string>("ppfia_name");
                }
             }
          }
