@@ -34,11 +34,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Common
         /// The serializer writes UTF-8, and the StreamReader reads it back as UTF-8 by default. A
         /// null argument fails at GetType.
         /// </summary>
-        public static string ToJSONString(Object T)
+        public static string ToJSONString(Object obj)
         {
             var stream = new MemoryStream();
-            var serializer = new DataContractJsonSerializer(T.GetType());
-            serializer.WriteObject(stream, T);
+            var serializer = new DataContractJsonSerializer(obj.GetType());
+            serializer.WriteObject(stream, obj);
             // Rewind the stream so the reader starts at the first written byte, not at its end.
             stream.Position = 0;
             var sr = new StreamReader(stream);
@@ -50,7 +50,6 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Common
         /// </summary>
         public static EntityCollection GetCollectionOfEntities(IOrganizationService service, ColumnSet columnSet, string entityName, ConditionExpression expression, ITracingService tracer)
         {
-            EntityCollection result = new EntityCollection();
             QueryExpression query = new QueryExpression
             {
                 EntityName = entityName,
@@ -73,7 +72,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Common
                 }
             };
 
-            result = service.RetrieveMultiple(query);
+            EntityCollection result = service.RetrieveMultiple(query);
             tracer.Trace("records count " + result.Entities.Count);
             if (result.Entities.Count > 0)
             {
