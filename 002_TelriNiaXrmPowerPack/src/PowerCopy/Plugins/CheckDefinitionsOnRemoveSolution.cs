@@ -54,7 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins
 
 					// Cancel delete of the managed solution while a copy definition uses one of its entities.
 					if (service.RetrieveMultiple(queryDefinitions).Entities.Count > 0)
-						throw new InvalidPluginExecutionException(string.Empty + "This solution cannot be removed while its definitions are still in use.");
+						throw new InvalidPluginExecutionException("This solution cannot be removed while its definitions are still in use.");
 				}
 			}
 
