@@ -220,7 +220,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                                     case AttributeTypeCode.Money: // Money
                                         // Builds a new Money from the source amount. A null Money
                                         // here throws NullReferenceException.
-                                        newEntity[key] = new Money(Convert.ToDecimal(originalRecord.GetAttributeValue<Money>(key).Value));
+                                        newEntity[key] = new Money(originalRecord.GetAttributeValue<Money>(key).Value);
                                         break;
                                     case AttributeTypeCode.Picklist: // OptionSetValue
                                         newEntity[key] = originalRecord.Attributes[key];
@@ -386,9 +386,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCopy.Plugins.PowerCopy
                 };
 
                 // get the response back
-                RetrieveEntityResponse attributeResponce = (RetrieveEntityResponse)service.Execute(attributeRequest);
+                RetrieveEntityResponse attributeResponse = (RetrieveEntityResponse)service.Execute(attributeRequest);
                 // extract the attributes
-                AttributeMetadata[] attributeList = attributeResponce.EntityMetadata.Attributes;
+                AttributeMetadata[] attributeList = attributeResponse.EntityMetadata.Attributes;
 
                 //iterate through the fields defined in json
                 foreach (CopyAttribute item in attributes)
