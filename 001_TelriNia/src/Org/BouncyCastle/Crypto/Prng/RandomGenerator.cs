@@ -159,7 +159,7 @@ namespace Org.BouncyCastle.Crypto.Prng
         private void DoDigest(
             byte[] bytes)
         {
-            int n = digest.DoFinal(bytes, 0);
+            digest.DoFinal(bytes, 0);
         }
     }
 

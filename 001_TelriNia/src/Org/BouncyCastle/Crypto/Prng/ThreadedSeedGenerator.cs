@@ -33,7 +33,7 @@ namespace Org.BouncyCastle.Crypto.Prng
             {
             }
             private static ManualResetEvent resetEvent = new ManualResetEvent( false);
-            private void run1(object notused)
+            private void Run(object notused)
             {
                 while (stop == false)
                     counter++;
@@ -49,8 +49,8 @@ namespace Org.BouncyCastle.Crypto.Prng
                 int end = fast ? numBytes : numBytes * 8;
                 try
                 {
-                    bool t = ThreadPool.QueueUserWorkItem(new WaitCallback(run1));
-                    bool set = resetEvent.Set();
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(Run));
+                    resetEvent.Set();
                     for (int i = 0; i < end; i++)
                     {
                         // Spin until the worker has moved the counter, so no two samples share the
